@@ -1,0 +1,12 @@
+using System;
+using System.Windows;
+
+namespace HanziFloat
+{
+    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
+    {
+        // Private interop calls used by this class.
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+    }
+}

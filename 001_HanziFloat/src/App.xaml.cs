@@ -10,12 +10,12 @@ public partial class App : Application
     private static Mutex? _singleInstanceMutex;
     private static EventWaitHandle? _showEvent;
 
-    private static string SingleInstanceName => "FloatSingleInstance_Vocab_de";
-    private static string ShowEventName => "FloatShow_Vocab_de";
+    private static string SingleInstanceName => $"FloatSingleInstance_{AppBuildInfo.AppLine}_{AppBuildInfo.LangCode}";
+    private static string ShowEventName => $"FloatShow_{AppBuildInfo.AppLine}_{AppBuildInfo.LangCode}";
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        LanguagePack.Current = LanguagePack.For("de");
+        LanguagePack.Current = LanguagePack.For(AppBuildInfo.LangCode);
 
         // createdNew is true for the first process to claim the mutex name and
         // false for every later one — that is the whole single-instance check.

@@ -445,7 +445,7 @@ public partial class MainWindow : Window
             string? processPath = Environment.ProcessPath;
             if (!string.IsNullOrEmpty(processPath))
             {
-                using var appIcon = Icon.ExtractAssociatedIcon(processPath);
+                using var appIcon = System.Drawing.Icon.ExtractAssociatedIcon(processPath);
                 if (appIcon != null)
                 {
                     using var bmp = appIcon.ToBitmap();
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
                     // GetHicon creates an unmanaged handle that Icon.FromHandle does not own. It
                     // is kept so DestroyIcon can release it at exit or close.
                     _trayIconHandle = small.GetHicon();
-                    _trayIcon = Icon.FromHandle(_trayIconHandle);
+                    _trayIcon = System.Drawing.Icon.FromHandle(_trayIconHandle);
                     return _trayIcon;
                 }
             }
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
         fallbackG.DrawString("D", font, brush, 2, -1);
         _trayIconHandle = fallbackBmp.GetHicon();
-        _trayIcon = Icon.FromHandle(_trayIconHandle);
+        _trayIcon = System.Drawing.Icon.FromHandle(_trayIconHandle);
         return _trayIcon;
     }
 

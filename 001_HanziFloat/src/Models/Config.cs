@@ -26,6 +26,9 @@ namespace HanziFloat.Models
         [JsonPropertyName("showPinyin")]
         public bool ShowPinyin { get; set; } = true;
 
+        [JsonPropertyName("showSpeaker")]
+        public bool ShowSpeaker { get; set; } = true;
+
         [JsonPropertyName("autoSpeak")]
         public bool AutoSpeak { get; set; } = true;
 

@@ -220,7 +220,7 @@ public class ConfigService
     {
         // IsActivated, LicenseDescription and EffectiveLicenseKey all go through here, so merely
         // reading them replaces LastLicenseMessage.
-        var status = LicenseKey.Validate(key, LanguagePack.Current.LicensePrefix, "de", "Dialogs",
+        var status = LicenseKey.Validate(key, LanguagePack.Current.LicensePrefix, AppBuildInfo.LangCode, AppBuildInfo.AppLine,
             DateTime.Today, out info, out message);
         LastLicenseMessage = message;
         return status;

@@ -8,8 +8,8 @@ namespace HanziFloat.Services;
 /// <summary>
 /// Service for registering and managing global hotkeys.
 ///
-/// Uses a Ctrl+Alt+letter shortcut; the letter comes from LanguagePack so
-/// two installs running together don't steal each other's shortcut.
+/// Uses the edition's modifiers (AppBuildInfo.HotKeyModifiers) plus a letter from
+/// LanguagePack, so two installs running together don't steal each other's shortcut.
 /// </summary>
 public class HotKeyService : IDisposable
 {
@@ -34,7 +34,7 @@ public class HotKeyService : IDisposable
     private bool _disposed = false;
 
     /// <summary>Display string for the show/hide hotkey.</summary>
-    public static string HotKeyText => "Ctrl+Alt+" + LanguagePack.Current.HotKeyLetter;
+    public static string HotKeyText => AppBuildInfo.HotKeyModifiers + "+" + LanguagePack.Current.HotKeyLetter;
 
     /// <summary>
     /// Parses the text format "Ctrl+Alt" into the corresponding Win32
@@ -95,7 +95,7 @@ public class HotKeyService : IDisposable
         source.AddHook(WndProc);
 
         RegisterHotKey(_hWnd, HOTKEY_ID_SHOW_HIDE,
-            ParseModifiers("Ctrl+Alt"),
+            ParseModifiers(AppBuildInfo.HotKeyModifiers),
             VirtualKeyFromLetter(LanguagePack.Current.HotKeyLetter));
     }
 

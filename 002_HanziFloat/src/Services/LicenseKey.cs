@@ -234,16 +234,6 @@ public static class LicenseKey
     private static readonly DateTime Epoch = new(2026, 1, 1);
 }
 
-public enum LicenseKeyStatus
-{
-    Valid,
-    InvalidFormat,
-    BadSignature,
-    WrongLanguage,
-    Expired,
-    NotConfigured
-}
-
 /// <summary>What a validated key unlocks.</summary>
 public readonly record struct LicenseKeyInfo(
     int FormatVersion,

@@ -41,6 +41,7 @@ public class ConfigServiceTests : IDisposable
         Assert.False(service.Activate("DE1-ABCD"));
         Assert.Contains("looks incomplete", service.LastLicenseMessage);
 
+        Assert.False(service.Activate("FR1-0123-4567-89AB-CDEF"));
         Assert.Equal(LicenseKeyStatus.WrongLanguage, service.ValidateLicenseKey("FR1-0123-4567-89AB-CDEF", out _, out _));
         // A well-formed key of this language is refused because this build has no secret.
         Assert.Equal(LicenseKeyStatus.NotConfigured, service.ValidateLicenseKey("de1-0123-4567-89ab-cdef", out var message, out _));

@@ -47,9 +47,24 @@ public class ConfigServiceTests : IDisposable
         Assert.Equal(LicenseKeyStatus.NotConfigured, service.ValidateLicenseKey("de1-0123-4567-89ab-cdef", out var message, out _));
         Assert.Contains("not configured", message);
         Assert.False(service.Activate("DE1-0123-4567-89AB-CDEF"));
+        Assert.False(service.Activate("DE2-0123-4567-89AB-CDEF"));
+        Assert.Contains("Unsupported", service.LastLicenseMessage);
 
         Assert.False(service.IsActivated);
         Assert.False(new ConfigService().IsActivated);
+    }
+
+    [Fact]
+    public void KeyInTheSharedLicenseFile_IsNotAdopted()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.SharedLicenseFile)!);
+        File.WriteAllText(AppPaths.SharedLicenseFile, """{ "licenseKey": "DE10123456789ABCDEF" }""");
+
+        var service = new ConfigService();
+
+        Assert.False(service.IsActivated);
+        Assert.Equal(7, service.RemainingTrialDays);
+        Assert.Equal(string.Empty, service.GetConfig().LicenseKey);
     }
 
     [Fact]

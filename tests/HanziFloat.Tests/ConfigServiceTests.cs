@@ -25,10 +25,10 @@ public class ConfigServiceTests : IDisposable
     private static string Day(int offset) =>
         DateTime.Today.AddDays(offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private static void WriteConfig(string json)
+    private static void WriteFile(string path, string json)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.ConfigFile)!);
-        File.WriteAllText(AppPaths.ConfigFile, json);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, json);
     }
 
     [Fact]
@@ -57,8 +57,7 @@ public class ConfigServiceTests : IDisposable
     [Fact]
     public void KeyInTheSharedLicenseFile_IsNotAdopted()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.SharedLicenseFile)!);
-        File.WriteAllText(AppPaths.SharedLicenseFile, """{ "licenseKey": "DE10123456789ABCDEF" }""");
+        WriteFile(AppPaths.SharedLicenseFile, """{ "licenseKey": "DE10123456789ABCDEF" }""");
 
         var service = new ConfigService();
 
@@ -81,7 +80,7 @@ public class ConfigServiceTests : IDisposable
     [Fact]
     public void TrialStartedTenDaysAgo_IsExpired()
     {
-        WriteConfig($$"""{ "firstLaunchDate": "{{Day(-10)}}", "lastRunDate": "{{Day(-1)}}" }""");
+        WriteFile(AppPaths.ConfigFile, $$"""{ "firstLaunchDate": "{{Day(-10)}}", "lastRunDate": "{{Day(-1)}}" }""");
 
         var service = new ConfigService();
 
@@ -93,7 +92,7 @@ public class ConfigServiceTests : IDisposable
     [Fact]
     public void ClockSetBeforeTheLastRun_MovesTheAnchorBack()
     {
-        WriteConfig($$"""{ "firstLaunchDate": "{{Day(-1)}}", "lastRunDate": "{{Day(3)}}" }""");
+        WriteFile(AppPaths.ConfigFile, $$"""{ "firstLaunchDate": "{{Day(-1)}}", "lastRunDate": "{{Day(3)}}" }""");
 
         var service = new ConfigService();
 
@@ -121,7 +120,7 @@ public class ConfigServiceTests : IDisposable
     [Fact]
     public void MalformedConfig_GivesTheDefaults()
     {
-        WriteConfig("{ \"windowLeft\": 300, ");
+        WriteFile(AppPaths.ConfigFile, "{ \"windowLeft\": 300, ");
 
         var service = new ConfigService();
 

@@ -135,10 +135,18 @@ namespace HanziFloat
 
         public void ApplyV1Settings()
         {
+            // Filtering comes first, so the clamp below and DisplayCurrentWord use the filtered list.
+            _wordService.FilterByCategory(_config.SelectedCategory);
             // The saved index is clamped to the current vocabulary size, because the word list may
             // have shrunk since it was saved. With 0 words the range is 0..0.
             _currentIndex = Math.Clamp(_config.CurrentIndex, 0, Math.Max(0, _wordService.TotalCount - 1));
             _isAutoPlaying = _config.IsAutoPlay;
+            if (!_isAutoPlaying)
+            {
+                PlayPauseButton.Content = "▶ Play";
+                MenuPauseResume.Header = "Resume";
+                MenuPauseResumeIcon.Data = MenuIcons.Play;
+            }
             Topmost = _config.IsTopmost;
             PinyinTextBlock.Visibility = _config.ShowPinyin ? Visibility.Visible : Visibility.Collapsed;
             DockPinyinTextBlock.Visibility = _config.ShowPinyin ? Visibility.Visible : Visibility.Collapsed;
@@ -146,9 +154,6 @@ namespace HanziFloat
                 EnterMiniMode();
             else
                 ExitMiniMode();
-            // Filtering must come before the interval and volume are applied. The clamp above uses
-            // the unfiltered TotalCount, and DisplayCurrentWord later relies on the filtered list.
-            _wordService.FilterByCategory(_config.SelectedCategory);
             // The interval is floored at 1 second so a zero or negative setting cannot make the
             // timer fire continuously.
             _autoPlayTimer.Interval = TimeSpan.FromSeconds(Math.Max(1, _config.SwitchInterval));
@@ -317,6 +322,7 @@ namespace HanziFloat
             _trayMenu.Items.Add(TrayMenuTheme.Item($"Show / Hide  ({HotKeyService.HotKeyText})",
                 MenuIcons.ShowHide, "#89B4FA", ToggleWindowVisibility));
             _trayPauseResumeItem = TrayMenuTheme.Item("Pause", MenuIcons.Pause, "#89B4FA", ToggleAutoPlay);
+            TrayMenuTheme.UpdatePauseResumeItem(_trayPauseResumeItem, _isAutoPlaying);
             _trayMenu.Items.Add(_trayPauseResumeItem);
             _trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             _trayAlwaysOnTopItem = TrayMenuTheme.Item("Always on Top", MenuIcons.PinToTop, "#89B4FA", ToggleTopmost);
@@ -501,7 +507,11 @@ namespace HanziFloat
         public void BringToFront()
         {
             if (Visibility != Visibility.Visible)
+            {
                 Visibility = Visibility.Visible;
+                // Restarts auto-speak and the countdown that hiding stopped.
+                DisplayCurrentWord();
+            }
             if (WindowState == WindowState.Minimized)
                 WindowState = WindowState.Normal;
             Activate();
@@ -822,7 +832,7 @@ namespace HanziFloat
             EnglishTextBlock.MaxWidth = maxLineWidth;
             // Dock layout splits roughly half-and-half; cap each text element to roughly that.
             double splitWidth = Math.Max(WINDOW_HEIGHT_MINI, maxLineWidth / 2.0 - 80);
-            DockChineseTextBlock.MaxWidth = maxLineWidth;
+            DockChineseTextBlock.MaxWidth = splitWidth;
             DockEnglishTextBlock.MaxWidth = splitWidth;
             DockPinyinTextBlock.MaxWidth = splitWidth;
         }
@@ -1149,8 +1159,11 @@ namespace HanziFloat
             if (!_allowClose)
             {
                 // An ordinary close only hides the window to the tray, which keeps the app
-                // running. Only ExitApplication or session end set _allowClose.
+                // running. Only ExitApplication or session end set _allowClose. As with the tray's
+                // hide, the countdown and the voice stop until the window is shown again.
                 e.Cancel = true;
+                _autoPlayTimer.Stop();
+                _voiceService.Stop();
                 if (!_isDocked)
                     _configService.SaveWindowPosition(Left, Top);
                 Hide();

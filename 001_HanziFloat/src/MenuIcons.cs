@@ -76,7 +76,10 @@ public static class MenuIcons
             enc.Save(ms);
             // Rewinds the stream so the Bitmap decodes the PNG from its start.
             ms.Position = 0;
-            return new System.Drawing.Bitmap(ms);
+            // A Bitmap read from a stream needs that stream for its whole life, so the image
+            // returned is a copy that does not outlive ms's disposal.
+            using var decoded = new System.Drawing.Bitmap(ms);
+            return new System.Drawing.Bitmap(decoded);
         }
         catch (System.Exception)
         {

@@ -134,10 +134,18 @@ public partial class MainWindow : Window
 
     public void ApplyV1Settings()
     {
+        // Filtering comes first, so the clamp below and DisplayCurrentWord use the filtered list.
+        _wordService.FilterByCategory(_config.SelectedCategory);
         // The saved index is clamped into the current list. Math.Max(0, ...) keeps the upper bound
         // at 0 when the list is empty, so Clamp never gets max < min.
         _currentIndex = Math.Clamp(_config.CurrentIndex, 0, Math.Max(0, _wordService.TotalCount - 1));
         _isAutoPlaying = _config.IsAutoPlay;
+        if (!_isAutoPlaying)
+        {
+            PlayPauseButton.Content = "▶ Play";
+            MenuPauseResume.Header = "Resume";
+            MenuPauseResumeIcon.Data = MenuIcons.Play;
+        }
         Topmost = _config.IsTopmost;
         PinyinTextBlock.Visibility = _config.ShowSpeaker ? Visibility.Visible : Visibility.Collapsed;
         DockPinyinTextBlock.Visibility = _config.ShowSpeaker ? Visibility.Visible : Visibility.Collapsed;
@@ -147,7 +155,6 @@ public partial class MainWindow : Window
         else
             ExitMiniMode();
 
-        _wordService.FilterByCategory(_config.SelectedCategory);
         // Intervals below one second are raised to 1 so a zero or negative saved value cannot make
         // the timer fire continuously.
         _autoPlayTimer.Interval = TimeSpan.FromSeconds(Math.Max(1, _config.SwitchInterval));
@@ -294,6 +301,7 @@ public partial class MainWindow : Window
         _trayMenu.Items.Add(TrayMenuTheme.Item($"Show / Hide  ({HotKeyService.HotKeyText})", MenuIcons.ShowHide, "#89B4FA", ToggleWindowVisibility));
 
         _trayPauseResumeItem = TrayMenuTheme.Item("Pause", MenuIcons.Pause, "#89B4FA", ToggleAutoPlay);
+        TrayMenuTheme.UpdatePauseResumeItem(_trayPauseResumeItem, _isAutoPlaying);
         _trayMenu.Items.Add(_trayPauseResumeItem);
 
         _trayMenu.Items.Add(new ToolStripSeparator());
@@ -754,10 +762,10 @@ public partial class MainWindow : Window
         ChineseTextBlock.MaxWidth = maxTextWidth;
         PinyinTextBlock.MaxWidth = maxTextWidth;
         EnglishTextBlock.MaxWidth = maxTextWidth;
-        // Each secondary dock field gets half the text width minus 80, but never less than
+        // Each dock field gets half the text width minus 80, but never less than
         // WINDOW_HEIGHT_MINI. With 1880 that is 860.
         double maxDockWidth = Math.Max(WINDOW_HEIGHT_MINI, maxTextWidth / 2 - 80);
-        DockChineseTextBlock.MaxWidth = maxTextWidth;
+        DockChineseTextBlock.MaxWidth = maxDockWidth;
         DockEnglishTextBlock.MaxWidth = maxDockWidth;
         DockPinyinTextBlock.MaxWidth = maxDockWidth;
     }
@@ -777,7 +785,11 @@ public partial class MainWindow : Window
     public void BringToFront()
     {
         if (Visibility != Visibility.Visible)
+        {
             Visibility = Visibility.Visible;
+            // Restarts auto-speak and the countdown that hiding stopped.
+            DisplayCurrentWord();
+        }
         if (WindowState == WindowState.Minimized)
             WindowState = WindowState.Normal;
         Activate();
@@ -1069,10 +1081,13 @@ public partial class MainWindow : Window
     protected override void OnClosing(CancelEventArgs e)
     {
         // Closing normally just hides the window to the tray. Only ExitApplication or session end
-        // set _allowClose, which lets the close go through.
+        // set _allowClose, which lets the close go through. As with the tray's hide, the countdown
+        // and the voice stop until the window is shown again.
         if (!_allowClose)
         {
             e.Cancel = true;
+            _autoPlayTimer.Stop();
+            _voiceService.Stop();
             if (!_isDocked)
                 _configService.SaveWindowPosition(Left, Top);
             Hide();

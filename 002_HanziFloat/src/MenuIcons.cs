@@ -84,7 +84,10 @@ public static class MenuIcons
             using var ms = new System.IO.MemoryStream();
             encoder.Save(ms);
             ms.Position = 0;
-            return new System.Drawing.Bitmap(ms);
+            // A Bitmap read from a stream needs that stream for its whole life, so the icon
+            // returned is a copy that does not outlive ms's disposal.
+            using var decoded = new System.Drawing.Bitmap(ms);
+            return new System.Drawing.Bitmap(decoded);
         }
         catch (System.Exception)
         {

@@ -408,7 +408,7 @@ namespace HanziFloat
                 string helpRoot = System.IO.Path.Combine(AppContext.BaseDirectory, "Help");
                 // This evaluates to "vocab" and names the edition used in the help and icon file
                 // names.
-                string edition = ".vocab".TrimStart('.');
+                string edition = AppBuildInfo.StorageSuffix.TrimStart('.');
                 // Lookup order, from most to least specific: language+edition, language,
                 // zh+edition, zh. For code "ja" that is help-ja-vocab.html, help-ja.html,
                 // help-zh-vocab.html, help-zh.html. If none exists, nothing opens.
@@ -442,7 +442,7 @@ namespace HanziFloat
             // Prefer a per-language .ico in Assets.
             try
             {
-                string edition = ".vocab".TrimStart('.');
+                string edition = AppBuildInfo.StorageSuffix.TrimStart('.');
                 string assetsDir = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets");
                 string iconPath = System.IO.Path.Combine(assetsDir, $"App-{LanguagePack.Current.Code}-{edition}.ico");
                 if (!System.IO.File.Exists(iconPath))

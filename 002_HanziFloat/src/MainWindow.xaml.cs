@@ -399,7 +399,7 @@ public partial class MainWindow : Window
             string helpDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help");
             // TrimStart turns ".dialogs" into "dialogs", which is used as the app key in file
             // names.
-            string appKey = ".dialogs".TrimStart('.');
+            string appKey = AppBuildInfo.StorageSuffix.TrimStart('.');
             // Lookup order: language plus app key, then language only, then the zh variants. If
             // none exist, help silently does nothing.
             string englishHelp = Path.Combine(helpDir, $"help-{LanguagePack.Current.Code}-{appKey}.html");
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            string trayAppKey = ".dialogs".TrimStart('.');
+            string trayAppKey = AppBuildInfo.StorageSuffix.TrimStart('.');
             string iconDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets");
             string appIcon = Path.Combine(iconDir, $"App-{LanguagePack.Current.Code}-{trayAppKey}.ico");
             if (!File.Exists(appIcon))

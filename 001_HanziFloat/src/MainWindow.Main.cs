@@ -320,40 +320,40 @@ namespace HanziFloat
             // HotKeyText is shown in the label so the tray entry names the same shortcut that
             // HotKeyService registers.
             _trayMenu.Items.Add(TrayMenuTheme.Item($"Show / Hide  ({HotKeyService.HotKeyText})",
-                MenuIcons.ShowHide, "#89B4FA", ToggleWindowVisibility));
-            _trayPauseResumeItem = TrayMenuTheme.Item("Pause", MenuIcons.Pause, "#89B4FA", ToggleAutoPlay);
+                MenuIcons.ShowHide, MenuIcons.ColorAccent, ToggleWindowVisibility));
+            _trayPauseResumeItem = TrayMenuTheme.Item("Pause", MenuIcons.Pause, MenuIcons.ColorAccent, ToggleAutoPlay);
             TrayMenuTheme.UpdatePauseResumeItem(_trayPauseResumeItem, _isAutoPlaying);
             _trayMenu.Items.Add(_trayPauseResumeItem);
             _trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-            _trayAlwaysOnTopItem = TrayMenuTheme.Item("Always on Top", MenuIcons.PinToTop, "#89B4FA", ToggleTopmost);
+            _trayAlwaysOnTopItem = TrayMenuTheme.Item("Always on Top", MenuIcons.PinToTop, MenuIcons.ColorAccent, ToggleTopmost);
             _trayMenu.Items.Add(_trayAlwaysOnTopItem);
-            _trayShowPinyinItem = TrayMenuTheme.Item("Show " + LanguagePack.Current.PhoneticLabel, MenuIcons.Speaker, "#CDD6F4", ToggleShowPinyin);
+            _trayShowPinyinItem = TrayMenuTheme.Item("Show " + LanguagePack.Current.PhoneticLabel, MenuIcons.Speaker, MenuIcons.ColorMuted, ToggleShowPinyin);
             _trayMenu.Items.Add(_trayShowPinyinItem);
-            _trayAutoSpeakItem = TrayMenuTheme.Item("Auto Play Voice", MenuIcons.Mic, "#A6E3A1", ToggleAutoSpeak);
+            _trayAutoSpeakItem = TrayMenuTheme.Item("Auto Play Voice", MenuIcons.Mic, MenuIcons.ColorVoice, ToggleAutoSpeak);
             _trayMenu.Items.Add(_trayAutoSpeakItem);
-            _trayMiniModeItem = TrayMenuTheme.Item("Mini Mode", MenuIcons.Mini, "#CDD6F4", ToggleMiniMode);
+            _trayMiniModeItem = TrayMenuTheme.Item("Mini Mode", MenuIcons.Mini, MenuIcons.ColorMuted, ToggleMiniMode);
             _trayMenu.Items.Add(_trayMiniModeItem);
             _trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             // The action is null because this item only holds the category submenu, which
             // UpdateTrayMenuCheckedState rebuilds each time the menu opens.
-            _trayCategoryItem = TrayMenuTheme.Item("Category", MenuIcons.Category, "#89B4FA", null);
+            _trayCategoryItem = TrayMenuTheme.Item("Category", MenuIcons.Category, MenuIcons.ColorAccent, null);
             _trayMenu.Items.Add(_trayCategoryItem);
             _trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-            _trayShuffleItem = TrayMenuTheme.Item("Shuffle", MenuIcons.Shuffle, "#A6E3A1", ToggleShuffle);
+            _trayShuffleItem = TrayMenuTheme.Item("Shuffle", MenuIcons.Shuffle, MenuIcons.ColorVoice, ToggleShuffle);
             _trayMenu.Items.Add(_trayShuffleItem);
             _trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-            _trayEnterLicenseKey = TrayMenuTheme.Item("Enter License Key...", MenuIcons.License, "#89B4FA", OpenActivationDialog);
+            _trayEnterLicenseKey = TrayMenuTheme.Item("Enter License Key...", MenuIcons.License, MenuIcons.ColorAccent, OpenActivationDialog);
             _trayMenu.Items.Add(_trayEnterLicenseKey);
-            _trayPurchaseLicense = TrayMenuTheme.Item("Purchase License...", MenuIcons.License, "#89B4FA", OpenActivationDialog);
+            _trayPurchaseLicense = TrayMenuTheme.Item("Purchase License...", MenuIcons.License, MenuIcons.ColorAccent, OpenActivationDialog);
             _trayMenu.Items.Add(_trayPurchaseLicense);
-            _trayMenu.Items.Add(TrayMenuTheme.Item("Submit Feedback", MenuIcons.Feedback, "#CDD6F4", () =>
+            _trayMenu.Items.Add(TrayMenuTheme.Item("Submit Feedback", MenuIcons.Feedback, MenuIcons.ColorMuted, () =>
             {
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:feedback@support.example") { UseShellExecute = true }); } catch { }
             }));
-            _trayMenu.Items.Add(TrayMenuTheme.Item("Settings...", MenuIcons.Settings, "#CDD6F4", OpenSettingsDialog));
-            _trayMenu.Items.Add(TrayMenuTheme.Item("Help", MenuIcons.Help, "#CDD6F4", OpenHelp));
+            _trayMenu.Items.Add(TrayMenuTheme.Item("Settings...", MenuIcons.Settings, MenuIcons.ColorMuted, OpenSettingsDialog));
+            _trayMenu.Items.Add(TrayMenuTheme.Item("Help", MenuIcons.Help, MenuIcons.ColorMuted, OpenHelp));
             _trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-            _trayMenu.Items.Add(TrayMenuTheme.Item("Exit", MenuIcons.Exit, "#F38BA8", ExitApplication));
+            _trayMenu.Items.Add(TrayMenuTheme.Item("Exit", MenuIcons.Exit, MenuIcons.ColorDanger, ExitApplication));
 
             // Checked state is refreshed on every opening because the settings can change from the
             // window menu, the keyboard or the settings dialog.
@@ -1011,7 +1011,7 @@ namespace HanziFloat
             enterKeyItem.Icon = new System.Windows.Shapes.Path
             {
                 Style = (Style)FindResource("MenuIconStyle"),
-                Stroke = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#89B4FA")),
+                Stroke = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(MenuIcons.ColorAccent)),
                 Data = MenuIcons.License
             };
             enterKeyItem.Click += (_, _) => OpenActivationDialog();
@@ -1024,7 +1024,7 @@ namespace HanziFloat
             purchaseItem.Icon = new System.Windows.Shapes.Path
             {
                 Style = (Style)FindResource("MenuIconStyle"),
-                Stroke = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#89B4FA")),
+                Stroke = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(MenuIcons.ColorAccent)),
                 Data = MenuIcons.License
             };
             purchaseItem.Click += (_, _) => OpenActivationDialog();

@@ -298,55 +298,55 @@ public partial class MainWindow : Window
         // Themed menu with the same icons as the window's context menu.
         TrayMenuTheme.Apply(_trayMenu);
 
-        _trayMenu.Items.Add(TrayMenuTheme.Item($"Show / Hide  ({HotKeyService.HotKeyText})", MenuIcons.ShowHide, "#89B4FA", ToggleWindowVisibility));
+        _trayMenu.Items.Add(TrayMenuTheme.Item($"Show / Hide  ({HotKeyService.HotKeyText})", MenuIcons.ShowHide, MenuIcons.ColorAccent, ToggleWindowVisibility));
 
-        _trayPauseResumeItem = TrayMenuTheme.Item("Pause", MenuIcons.Pause, "#89B4FA", ToggleAutoPlay);
+        _trayPauseResumeItem = TrayMenuTheme.Item("Pause", MenuIcons.Pause, MenuIcons.ColorAccent, ToggleAutoPlay);
         TrayMenuTheme.UpdatePauseResumeItem(_trayPauseResumeItem, _isAutoPlaying);
         _trayMenu.Items.Add(_trayPauseResumeItem);
 
         _trayMenu.Items.Add(new ToolStripSeparator());
 
-        _trayAlwaysOnTopItem = TrayMenuTheme.Item("Always on Top", MenuIcons.PinToTop, "#89B4FA", ToggleTopmost);
+        _trayAlwaysOnTopItem = TrayMenuTheme.Item("Always on Top", MenuIcons.PinToTop, MenuIcons.ColorAccent, ToggleTopmost);
         _trayMenu.Items.Add(_trayAlwaysOnTopItem);
 
-        _trayShowPinyinItem = TrayMenuTheme.Item($"Show {LanguagePack.Current.PhoneticLabel}", MenuIcons.Speaker, "#CDD6F4", ToggleShowSpeaker);
+        _trayShowPinyinItem = TrayMenuTheme.Item($"Show {LanguagePack.Current.PhoneticLabel}", MenuIcons.Speaker, MenuIcons.ColorMuted, ToggleShowSpeaker);
         _trayMenu.Items.Add(_trayShowPinyinItem);
 
-        _trayAutoSpeakItem = TrayMenuTheme.Item("Auto Play Voice", MenuIcons.Mic, "#A6E3A1", ToggleAutoSpeak);
+        _trayAutoSpeakItem = TrayMenuTheme.Item("Auto Play Voice", MenuIcons.Mic, MenuIcons.ColorVoice, ToggleAutoSpeak);
         _trayMenu.Items.Add(_trayAutoSpeakItem);
 
-        _trayMiniModeItem = TrayMenuTheme.Item("Mini Mode", MenuIcons.Mini, "#CDD6F4", ToggleMiniMode);
+        _trayMiniModeItem = TrayMenuTheme.Item("Mini Mode", MenuIcons.Mini, MenuIcons.ColorMuted, ToggleMiniMode);
         _trayMenu.Items.Add(_trayMiniModeItem);
 
         _trayMenu.Items.Add(new ToolStripSeparator());
 
-        _trayCategoryItem = TrayMenuTheme.Item("Category", MenuIcons.Category, "#89B4FA", null);
+        _trayCategoryItem = TrayMenuTheme.Item("Category", MenuIcons.Category, MenuIcons.ColorAccent, null);
         _trayMenu.Items.Add(_trayCategoryItem);
 
         _trayMenu.Items.Add(new ToolStripSeparator());
 
-        _trayShuffleItem = TrayMenuTheme.Item("Shuffle", MenuIcons.Shuffle, "#A6E3A1", ToggleShuffle);
+        _trayShuffleItem = TrayMenuTheme.Item("Shuffle", MenuIcons.Shuffle, MenuIcons.ColorVoice, ToggleShuffle);
         _trayMenu.Items.Add(_trayShuffleItem);
 
         _trayMenu.Items.Add(new ToolStripSeparator());
 
-        _trayEnterLicenseKey = TrayMenuTheme.Item("Enter License Key...", MenuIcons.License, "#89B4FA", OpenActivationDialog);
+        _trayEnterLicenseKey = TrayMenuTheme.Item("Enter License Key...", MenuIcons.License, MenuIcons.ColorAccent, OpenActivationDialog);
         _trayMenu.Items.Add(_trayEnterLicenseKey);
 
-        _trayPurchaseLicense = TrayMenuTheme.Item("Purchase License...", MenuIcons.License, "#89B4FA", OpenActivationDialog);
+        _trayPurchaseLicense = TrayMenuTheme.Item("Purchase License...", MenuIcons.License, MenuIcons.ColorAccent, OpenActivationDialog);
         _trayMenu.Items.Add(_trayPurchaseLicense);
 
-        _trayMenu.Items.Add(TrayMenuTheme.Item("Submit Feedback", MenuIcons.Feedback, "#CDD6F4", () =>
+        _trayMenu.Items.Add(TrayMenuTheme.Item("Submit Feedback", MenuIcons.Feedback, MenuIcons.ColorMuted, () =>
         {
             try { Process.Start(new ProcessStartInfo("mailto:feedback@learning-app.example") { UseShellExecute = true }); }
             catch { }
         }));
-        _trayMenu.Items.Add(TrayMenuTheme.Item("Settings...", MenuIcons.Settings, "#CDD6F4", OpenSettingsDialog));
-        _trayMenu.Items.Add(TrayMenuTheme.Item("Help", MenuIcons.Help, "#CDD6F4", OpenHelp));
+        _trayMenu.Items.Add(TrayMenuTheme.Item("Settings...", MenuIcons.Settings, MenuIcons.ColorMuted, OpenSettingsDialog));
+        _trayMenu.Items.Add(TrayMenuTheme.Item("Help", MenuIcons.Help, MenuIcons.ColorMuted, OpenHelp));
 
         _trayMenu.Items.Add(new ToolStripSeparator());
 
-        _trayMenu.Items.Add(TrayMenuTheme.Item("Exit", MenuIcons.Exit, "#F38BA8", ExitApplication));
+        _trayMenu.Items.Add(TrayMenuTheme.Item("Exit", MenuIcons.Exit, MenuIcons.ColorDanger, ExitApplication));
 
         // Check marks and the category list are rebuilt on each open, so changes made elsewhere,
         // like the settings or the window menu, show up.
@@ -949,7 +949,7 @@ public partial class MainWindow : Window
             Icon = new System.Windows.Shapes.Path
             {
                 Style = (Style)FindResource("MenuIconStyle"),
-                Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#89B4FA")!),
+                Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString(MenuIcons.ColorAccent)!),
                 Data = MenuIcons.License
             }
         };
@@ -961,7 +961,7 @@ public partial class MainWindow : Window
             Icon = new System.Windows.Shapes.Path
             {
                 Style = (Style)FindResource("MenuIconStyle"),
-                Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#89B4FA")!),
+                Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString(MenuIcons.ColorAccent)!),
                 Data = MenuIcons.License
             }
         };

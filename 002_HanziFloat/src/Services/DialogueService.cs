@@ -147,7 +147,7 @@ public class DialogueService
                             English = d.English ?? string.Empty,
                             Category = categoryName,
                             SceneTitle = sceneTitle,
-                            AudioPath = manifest.GetBySourceId("dialogs", $"{scene.SceneId}.{localIndex}")
+                            AudioPath = manifest.GetBySourceId(VoiceManifestService.SourceDialogs, $"{scene.SceneId}.{localIndex}")
                         });
                     }
 
@@ -173,7 +173,7 @@ public class DialogueService
 
             // Fallback for anything that didn't resolve deterministically.
             foreach (var line in _allLines)
-                line.AudioPath ??= manifest.TakeByText("dialogs", line.Target);
+                line.AudioPath ??= manifest.TakeByText(VoiceManifestService.SourceDialogs, line.Target);
         }
         catch (Exception)
         {

@@ -102,7 +102,7 @@ namespace HanziFloat
             System.Windows.Application.Current.SessionEnding += OnSessionEnding;
             // Reading settings before RestoreWindowPosition means the size comes from mini mode
             // before the saved position is clamped.
-            ApplyV1Settings();
+            ApplySettings();
             RestoreWindowPosition();
 
             // Hover effect: subtle brightness increase on the whole window.
@@ -133,7 +133,7 @@ namespace HanziFloat
             UpdateLicenseMenuEntries();
         }
 
-        public void ApplyV1Settings()
+        public void ApplySettings()
         {
             // Filtering comes first, so the clamp below and DisplayCurrentWord use the filtered list.
             _wordService.FilterByCategory(_config.SelectedCategory);

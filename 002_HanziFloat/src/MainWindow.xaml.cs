@@ -110,7 +110,7 @@ public partial class MainWindow : Window
         // before the persist-on-exit paths run.
         Application.Current.SessionEnding += OnSessionEnding;
 
-        ApplyV1Settings();
+        ApplySettings();
         RestoreWindowPosition();
 
         MainBorder.MouseEnter += Window_MouseEnter;
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         UpdateLicenseMenuEntries();
     }
 
-    public void ApplyV1Settings()
+    public void ApplySettings()
     {
         // Filtering comes first, so the clamp below and DisplayCurrentWord use the filtered list.
         _wordService.FilterByCategory(_config.SelectedCategory);

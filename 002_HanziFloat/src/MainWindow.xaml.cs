@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     private const double WINDOW_HEIGHT_MINI = 120;
 
     private int _currentIndex;
-    private DialogueService _wordService = null!;
+    private DialogueService _dialogueService = null!;
     private VoiceService _voiceService = null!;
     private System.Windows.Threading.DispatcherTimer _autoPlayTimer = null!;
     private bool _isAutoPlaying = true;
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         _configService = new ConfigService();
         ConfigServiceInstance = _configService;
         var lang = LanguagePack.Current;
-        _wordService = new DialogueService(lang.VocabFile, lang.ManifestFile);
+        _dialogueService = new DialogueService(lang.VocabFile, lang.ManifestFile);
         _voiceService = new VoiceService();
 
         // Apply language to static UI strings (window title, menu items).
@@ -135,10 +135,10 @@ public partial class MainWindow : Window
     public void ApplySettings()
     {
         // Filtering comes first, so the clamp below and DisplayCurrentWord use the filtered list.
-        _wordService.FilterByCategory(_config.SelectedCategory);
+        _dialogueService.FilterByCategory(_config.SelectedCategory);
         // The saved index is clamped into the current list. Math.Max(0, ...) keeps the upper bound
         // at 0 when the list is empty, so Clamp never gets max < min.
-        _currentIndex = Math.Clamp(_config.CurrentIndex, 0, Math.Max(0, _wordService.TotalCount - 1));
+        _currentIndex = Math.Clamp(_config.CurrentIndex, 0, Math.Max(0, _dialogueService.TotalCount - 1));
         _isAutoPlaying = _config.IsAutoPlay;
         if (!_isAutoPlaying)
         {
@@ -182,10 +182,10 @@ public partial class MainWindow : Window
     {
         _config.ShowSpeaker = !_config.ShowSpeaker;
         var visibility = _config.ShowSpeaker ? Visibility.Visible : Visibility.Collapsed;
-        var currentWord = _wordService.GetLineByIndex(_currentIndex);
+        var currentLine = _dialogueService.GetLineByIndex(_currentIndex);
         // A line without a speaker keeps the speaker row collapsed even when the setting is turned
         // on.
-        if (string.IsNullOrEmpty(currentWord.Speaker))
+        if (string.IsNullOrEmpty(currentLine.Speaker))
             visibility = Visibility.Collapsed;
         PinyinTextBlock.Visibility = visibility;
         DockPinyinTextBlock.Visibility = visibility;
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         if (_config.AutoSpeak)
         {
             _autoPlayTimer.Stop();
-            _voiceService.PlayVoice(_wordService.GetLineByIndex(_currentIndex).AudioPath, _config.SpeakTimes);
+            _voiceService.PlayVoice(_dialogueService.GetLineByIndex(_currentIndex).AudioPath, _config.SpeakTimes);
             // If the clip could not start, the countdown starts now, because no completion event
             // would arrive to schedule it.
             if (!_voiceService.IsPlaying)
@@ -267,7 +267,7 @@ public partial class MainWindow : Window
     public void SwitchCategory(string category)
     {
         _config.SelectedCategory = category;
-        _wordService.FilterByCategory(category);
+        _dialogueService.FilterByCategory(category);
         _currentIndex = 0;
         _configService.SaveConfigPublic();
         DisplayCurrentWord();
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
         // The category items are cleared before rebuilding so repeated openings do not pile up
         // duplicates.
         _trayCategoryItem.DropDownItems.Clear();
-        foreach (var cat in _wordService.GetAllCategories())
+        foreach (var cat in _dialogueService.GetAllCategories())
         {
             var catItem = new ToolStripMenuItem(cat)
             {
@@ -397,32 +397,31 @@ public partial class MainWindow : Window
         try
         {
             string helpDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help");
-            // TrimStart turns ".dialogs" into "dialogs", which is used as the app key in file
-            // names.
-            string appKey = AppBuildInfo.StorageSuffix.TrimStart('.');
-            // Lookup order: language plus app key, then language only, then the zh variants. If
+            // TrimStart turns ".dialogs" into "dialogs", which names the edition in the help and
+            // icon file names.
+            string edition = AppBuildInfo.StorageSuffix.TrimStart('.');
+            // Lookup order: language plus edition, then language only, then the zh variants. If
             // none exist, help silently does nothing.
-            string englishHelp = Path.Combine(helpDir, $"help-{LanguagePack.Current.Code}-{appKey}.html");
-            if (!File.Exists(englishHelp))
-                englishHelp = Path.Combine(helpDir, $"help-{LanguagePack.Current.Code}.html");
-            if (!File.Exists(englishHelp))
-                englishHelp = Path.Combine(helpDir, $"help-zh-{appKey}.html");
-            if (!File.Exists(englishHelp))
-                englishHelp = Path.Combine(helpDir, "help-zh.html");
-            if (!File.Exists(englishHelp))
+            string helpPath = Path.Combine(helpDir, $"help-{LanguagePack.Current.Code}-{edition}.html");
+            if (!File.Exists(helpPath))
+                helpPath = Path.Combine(helpDir, $"help-{LanguagePack.Current.Code}.html");
+            if (!File.Exists(helpPath))
+                helpPath = Path.Combine(helpDir, $"help-zh-{edition}.html");
+            if (!File.Exists(helpPath))
+                helpPath = Path.Combine(helpDir, "help-zh.html");
+            if (!File.Exists(helpPath))
                 return;
-            string helpPath = englishHelp;
+            string launchPath = helpPath;
             try
             {
                 // The help file is copied to a temp folder and opened from there. If the copy
                 // fails, the installed file is opened directly.
-                string tempDir = AppPaths.HelpTempDir;
-                string tempPath = Path.Combine(tempDir, Path.GetFileName(englishHelp));
-                File.Copy(englishHelp, tempPath, true);
-                helpPath = tempPath;
+                string tempPath = Path.Combine(AppPaths.HelpTempDir, Path.GetFileName(helpPath));
+                File.Copy(helpPath, tempPath, true);
+                launchPath = tempPath;
             }
             catch { }
-            Process.Start(new ProcessStartInfo(helpPath) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(launchPath) { UseShellExecute = true });
         }
         catch { }
     }
@@ -431,9 +430,9 @@ public partial class MainWindow : Window
     {
         try
         {
-            string trayAppKey = AppBuildInfo.StorageSuffix.TrimStart('.');
+            string edition = AppBuildInfo.StorageSuffix.TrimStart('.');
             string iconDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets");
-            string appIcon = Path.Combine(iconDir, $"App-{LanguagePack.Current.Code}-{trayAppKey}.ico");
+            string appIcon = Path.Combine(iconDir, $"App-{LanguagePack.Current.Code}-{edition}.ico");
             if (!File.Exists(appIcon))
                 appIcon = Path.Combine(iconDir, $"App-{LanguagePack.Current.Code}.ico");
             if (File.Exists(appIcon))
@@ -534,16 +533,16 @@ public partial class MainWindow : Window
         // of inheriting the old one.
         _autoPlayTimer.Stop();
 
-        var currentWord = _wordService.GetLineByIndex(_currentIndex);
+        var currentLine = _dialogueService.GetLineByIndex(_currentIndex);
 
-        ChineseTextBlock.Text = currentWord.Target;
-        EnglishTextBlock.Text = currentWord.English;
+        ChineseTextBlock.Text = currentLine.Target;
+        EnglishTextBlock.Text = currentLine.English;
 
-        if (!string.IsNullOrEmpty(currentWord.Speaker))
+        if (!string.IsNullOrEmpty(currentLine.Speaker))
         {
             // The first letter is upper-cased. Empty strings never reach here because of the check
             // above.
-            PinyinTextBlock.Text = char.ToUpper(currentWord.Speaker[0]) + currentWord.Speaker.Substring(1);
+            PinyinTextBlock.Text = char.ToUpper(currentLine.Speaker[0]) + currentLine.Speaker.Substring(1);
             PinyinTextBlock.Visibility = _config.ShowSpeaker ? Visibility.Visible : Visibility.Collapsed;
         }
         else
@@ -566,7 +565,7 @@ public partial class MainWindow : Window
         // audio, the countdown starts right away.
         if (_config.AutoSpeak)
         {
-            _voiceService.PlayVoice(currentWord.AudioPath, _config.SpeakTimes);
+            _voiceService.PlayVoice(currentLine.AudioPath, _config.SpeakTimes);
             if (_voiceService.IsPlaying) return;
         }
         ScheduleNextCountdown();
@@ -597,7 +596,7 @@ public partial class MainWindow : Window
     private void ShowPreviousWord()
     {
         if (_config.IsShuffle)
-            _currentIndex = _random.Next(_wordService.TotalCount);
+            _currentIndex = _random.Next(_dialogueService.TotalCount);
         else
             _currentIndex--;
         NormalizeCurrentIndex();
@@ -607,7 +606,7 @@ public partial class MainWindow : Window
     private void ShowNextWord()
     {
         if (_config.IsShuffle)
-            _currentIndex = _random.Next(_wordService.TotalCount);
+            _currentIndex = _random.Next(_dialogueService.TotalCount);
         else
             _currentIndex++;
         NormalizeCurrentIndex();
@@ -618,7 +617,7 @@ public partial class MainWindow : Window
     {
         // With an empty filtered list the index is pinned to 0, since the modulo below would
         // divide by zero.
-        if (_wordService.TotalCount <= 0)
+        if (_dialogueService.TotalCount <= 0)
         {
             _currentIndex = 0;
             return;
@@ -626,7 +625,7 @@ public partial class MainWindow : Window
         // Double modulo wraps in both directions: with 10 lines, index -1 becomes ((-1 % 10) + 10)
         // % 10 = 9 and index 10 becomes 0. A single % would leave -1 negative, because C#
         // remainder keeps the sign of the dividend.
-        _currentIndex = ((_currentIndex % _wordService.TotalCount) + _wordService.TotalCount) % _wordService.TotalCount;
+        _currentIndex = ((_currentIndex % _dialogueService.TotalCount) + _dialogueService.TotalCount) % _dialogueService.TotalCount;
     }
 
     private void ToggleAutoPlay()
@@ -738,19 +737,19 @@ public partial class MainWindow : Window
 
     private void UpdateDockLayoutText()
     {
-        var currentWord = _wordService.GetLineByIndex(_currentIndex);
-        DockChineseTextBlock.Text = currentWord.Target;
-        DockEnglishTextBlock.Text = currentWord.English;
-        if (!string.IsNullOrEmpty(currentWord.Speaker))
+        var currentLine = _dialogueService.GetLineByIndex(_currentIndex);
+        DockChineseTextBlock.Text = currentLine.Target;
+        DockEnglishTextBlock.Text = currentLine.English;
+        if (!string.IsNullOrEmpty(currentLine.Speaker))
         {
-            DockPinyinTextBlock.Text = char.ToUpper(currentWord.Speaker[0]) + currentWord.Speaker.Substring(1);
+            DockPinyinTextBlock.Text = char.ToUpper(currentLine.Speaker[0]) + currentLine.Speaker.Substring(1);
             DockPinyinTextBlock.Visibility = _config.ShowSpeaker ? Visibility.Visible : Visibility.Collapsed;
         }
         else
         {
             DockPinyinTextBlock.Visibility = Visibility.Collapsed;
         }
-        DockStatusTextBlock.Text = $"· {_currentIndex + 1}/{_wordService.TotalCount}";
+        DockStatusTextBlock.Text = $"· {_currentIndex + 1}/{_dialogueService.TotalCount}";
     }
 
     private void ApplyContentWidthLimit()
@@ -830,8 +829,8 @@ public partial class MainWindow : Window
 
     private void RepeatButton_Click(object? sender, RoutedEventArgs e)
     {
-        var currentWord = _wordService.GetLineByIndex(_currentIndex);
-        _voiceService.PlayVoiceOnce(currentWord.AudioPath);
+        var currentLine = _dialogueService.GetLineByIndex(_currentIndex);
+        _voiceService.PlayVoiceOnce(currentLine.AudioPath);
     }
 
     private void Window_PreviewKeyDown(object? sender, KeyEventArgs e)
@@ -851,8 +850,8 @@ public partial class MainWindow : Window
                 e.Handled = true;
                 break;
             case Key.R:
-                var currentWord = _wordService.GetLineByIndex(_currentIndex);
-                _voiceService.PlayVoiceOnce(currentWord.AudioPath);
+                var currentLine = _dialogueService.GetLineByIndex(_currentIndex);
+                _voiceService.PlayVoiceOnce(currentLine.AudioPath);
                 e.Handled = true;
                 break;
         }
@@ -923,7 +922,7 @@ public partial class MainWindow : Window
         MenuShuffle.IsChecked = _config.IsShuffle;
 
         MenuCategory.Items.Clear();
-        foreach (var cat in _wordService.GetAllCategories())
+        foreach (var cat in _dialogueService.GetAllCategories())
         {
             var menuItem = new MenuItem
             {
@@ -1060,7 +1059,7 @@ public partial class MainWindow : Window
 
     private void UpdateStatusBar()
     {
-        int total = _wordService.TotalCount;
+        int total = _dialogueService.TotalCount;
         string status = _isAutoPlaying ? "Playing" : "Paused";
         string category = _config.SelectedCategory ?? "All";
         string wordInfo = $"Word {_currentIndex + 1}/{total}";

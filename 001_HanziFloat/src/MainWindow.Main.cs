@@ -381,9 +381,7 @@ namespace HanziFloat
                 // as checked.
                 item.Checked = string.Equals(cat, _config.SelectedCategory, StringComparison.OrdinalIgnoreCase);
                 item.CheckOnClick = false;
-                // Each handler gets its own copy of the category name.
-                string capturedCat = cat;
-                item.Click += (s, e) => SwitchCategory(capturedCat);
+                item.Click += (s, e) => SwitchCategory(cat);
                 _trayCategoryItem.DropDownItems.Add(item);
             }
         }
@@ -536,9 +534,9 @@ namespace HanziFloat
                 Show();
                 Activate();
                 ClampWindowToWorkArea();
-            // Redisplaying restarts auto-speak and the countdown that were stopped when the window
-            // was hidden.
-            DisplayCurrentWord();
+                // Redisplaying restarts auto-speak and the countdown that were stopped when the
+                // window was hidden.
+                DisplayCurrentWord();
             }
         }
 
@@ -991,8 +989,7 @@ namespace HanziFloat
                 item.Header = cat;
                 item.IsCheckable = true;
                 item.IsChecked = string.Equals(cat, _config.SelectedCategory, StringComparison.OrdinalIgnoreCase);
-                var capturedCat = cat;
-                item.Click += (s, args) => SwitchCategory(capturedCat);
+                item.Click += (s, args) => SwitchCategory(cat);
                 MenuCategory.Items.Add(item);
             }
         }
@@ -1142,8 +1139,7 @@ namespace HanziFloat
             var position = $"Word {_currentIndex + 1}/{wordCount}";
 
             var license = LicenseStatusSegment();
-            var text = $"{license.text} · [{catName}] · {position} · {playState}";
-            StatusBarTextBlock.Text = text;
+            StatusBarTextBlock.Text = $"{license.text} · [{catName}] · {position} · {playState}";
             StatusBarTextBlock.Foreground = new SolidColorBrush(
                 (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(license.colorHex));
             StatusBarTextBlock.Cursor = _configService.IsActivated

@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace HanziFloat
 {
-    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : Window
     {
         // Private interop calls used by this class.
         [System.Runtime.InteropServices.DllImport("user32.dll")]

@@ -373,9 +373,7 @@ public partial class MainWindow : Window
                 Checked = string.Equals(cat, _config.SelectedCategory, StringComparison.OrdinalIgnoreCase),
                 CheckOnClick = false
             };
-            // The category is copied into a local for the click handler.
-            string capturedCat = cat;
-            catItem.Click += (s, e) => SwitchCategory(capturedCat);
+            catItem.Click += (s, e) => SwitchCategory(cat);
             _trayCategoryItem.DropDownItems.Add(catItem);
         }
     }
@@ -930,8 +928,7 @@ public partial class MainWindow : Window
                 IsCheckable = true,
                 IsChecked = string.Equals(cat, _config.SelectedCategory, StringComparison.OrdinalIgnoreCase)
             };
-            string capturedCat = cat;
-            menuItem.Click += (s, args) => SwitchCategory(capturedCat);
+            menuItem.Click += (s, args) => SwitchCategory(cat);
             MenuCategory.Items.Add(menuItem);
         }
     }

@@ -519,15 +519,7 @@ namespace HanziFloat
         {
             if (Visibility == Visibility.Visible)
             {
-                // Hiding stops the countdown and the voice, so words neither advance nor play
-                // while the window is hidden.
-                _autoPlayTimer.Stop();
-                _voiceService.Stop();
-                // The position is saved only when floating, because the docked Top is forced to
-                // the work-area edge and is not a user choice.
-                if (!_isDocked)
-                    _configService.SaveWindowPosition(Left, Top);
-                Hide();
+                HideToTray();
             }
             else
             {
@@ -538,6 +530,19 @@ namespace HanziFloat
                 // window was hidden.
                 DisplayCurrentWord();
             }
+        }
+
+        private void HideToTray()
+        {
+            // Hiding stops the countdown and the voice, so words neither advance nor play
+            // while the window is hidden.
+            _autoPlayTimer.Stop();
+            _voiceService.Stop();
+            // The position is saved only when floating, because the docked Top is forced to
+            // the work-area edge and is not a user choice.
+            if (!_isDocked)
+                _configService.SaveWindowPosition(Left, Top);
+            Hide();
         }
 
         private void ExitApplication()
@@ -1155,14 +1160,9 @@ namespace HanziFloat
             if (!_allowClose)
             {
                 // An ordinary close only hides the window to the tray, which keeps the app
-                // running. Only ExitApplication or session end set _allowClose. As with the tray's
-                // hide, the countdown and the voice stop until the window is shown again.
+                // running. Only ExitApplication or session end set _allowClose.
                 e.Cancel = true;
-                _autoPlayTimer.Stop();
-                _voiceService.Stop();
-                if (!_isDocked)
-                    _configService.SaveWindowPosition(Left, Top);
-                Hide();
+                HideToTray();
             }
             base.OnClosing(e);
         }

@@ -488,13 +488,7 @@ public partial class MainWindow : Window
     {
         if (Visibility == Visibility.Visible)
         {
-            _autoPlayTimer.Stop();
-            _voiceService.Stop();
-            // A docked position is never saved, so restoring always brings back the last floating
-            // spot.
-            if (!_isDocked)
-                _configService.SaveWindowPosition(Left, Top);
-            Hide();
+            HideToTray();
         }
         else
         {
@@ -502,6 +496,17 @@ public partial class MainWindow : Window
             Activate();
             DisplayCurrentWord();
         }
+    }
+
+    private void HideToTray()
+    {
+        _autoPlayTimer.Stop();
+        _voiceService.Stop();
+        // A docked position is never saved, so restoring always brings back the last floating
+        // spot.
+        if (!_isDocked)
+            _configService.SaveWindowPosition(Left, Top);
+        Hide();
     }
 
     private void ExitApplication()
@@ -1077,16 +1082,11 @@ public partial class MainWindow : Window
     protected override void OnClosing(CancelEventArgs e)
     {
         // Closing normally just hides the window to the tray. Only ExitApplication or session end
-        // set _allowClose, which lets the close go through. As with the tray's hide, the countdown
-        // and the voice stop until the window is shown again.
+        // set _allowClose, which lets the close go through.
         if (!_allowClose)
         {
             e.Cancel = true;
-            _autoPlayTimer.Stop();
-            _voiceService.Stop();
-            if (!_isDocked)
-                _configService.SaveWindowPosition(Left, Top);
-            Hide();
+            HideToTray();
         }
         base.OnClosing(e);
     }
